@@ -44,23 +44,23 @@ namespace LanroTor
         // Extracción que no deja salir del destino.
         public static void Extraer(Stream zip, string destino, Action<int, string> progreso, Func<bool> cancelado)
         {
-            // The trailing backslash keeps a sibling such as C:\dest2 from passing as inside
+            // The trailing separator keeps a sibling such as C:\dest2 from passing as inside
             // C:\dest.
-            string raiz = Path.GetFullPath(destino).TrimEnd('\\') + "\\";
+            string raiz = Path.GetFullPath(destino).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             using (ZipArchive z = new ZipArchive(zip, ZipArchiveMode.Read))
             {
                 int hecho = 0, total = z.Entries.Count;
                 foreach (ZipArchiveEntry e in z.Entries)
                 {
                     if (cancelado()) throw new OperationCanceledException();
-                    string rel = e.FullName.Replace('/', '\\');
+                    string rel = e.FullName.Replace('/', Path.DirectorySeparatorChar);
                     // GetFullPath resolves ".." segments, so an entry like "..\x.dll" lands
                     // outside the root and is refused before anything is written.
                     string a = Path.GetFullPath(Path.Combine(destino, rel));
                     // The second test admits an entry that resolves to the root folder itself,
                     // such as "./".
                     if (!a.StartsWith(raiz, StringComparison.OrdinalIgnoreCase) &&
-                        a.TrimEnd('\\') + "\\" != raiz)
+                        a.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar != raiz)
                         throw new IOException("El paquete trae una ruta no válida: " + e.FullName);
                     // Entries whose full name ends in "/" or that have no file part are folders,
                     // so they are only created.

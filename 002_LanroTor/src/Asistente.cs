@@ -932,6 +932,7 @@ namespace LanroTor
             // leaves SinRequisitos false.
             op.SinRequisitos = Environment.GetEnvironmentVariable("LANROTOR_SIN_REQUISITOS") == "1";
             inst = new Instalacion(op);
+            Registro.Alescribir = Console.Error.WriteLine;
             bool ok = inst.Ejecutar();
             Console.Error.WriteLine(ok ? "OK" : "ERROR " + inst.Error);
             Environment.ExitCode = ok ? 0 : 1;
@@ -949,7 +950,12 @@ namespace LanroTor
             Application.DoEvents();
             using (var bmp = new Bitmap(ClientSize.Width, ClientSize.Height))
             {
-                DrawToBitmap(bmp, new Rectangle(0, 0, bmp.Width, bmp.Height));
+                // Mono's DrawToBitmap paints the form alone, without its controls: there the
+                // window is copied from the screen instead.
+                if (Type.GetType("Mono.Runtime") != null)
+                    using (var g = Graphics.FromImage(bmp)) g.CopyFromScreen(PointToScreen(Point.Empty), Point.Empty, bmp.Size);
+                else
+                    DrawToBitmap(bmp, new Rectangle(0, 0, bmp.Width, bmp.Height));
                 bmp.Save(Path.Combine(carpetaCapturas, nombre), ImageFormat.Png);
             }
         }
