@@ -62,7 +62,7 @@ namespace LanroTor
                 // expanded here. Each piece is trimmed of spaces and quotes, and empty pieces from
                 // doubled semicolons are dropped. Duplicates are compared case-sensitively, so two
                 // folders differing only by letter case both stay.
-                foreach (string trozo in Expandir(s).Split(';'))
+                foreach (string trozo in Expandir(s).Split(Path.PathSeparator))
                 {
                     string v = trozo.Trim().Trim('"');
                     if (v.Length > 0 && !lista.Contains(v)) lista.Add(v);
