@@ -94,7 +94,7 @@ namespace LanroTor
                     // avisa y se sigue.
                     if (actual < 2) return Fallar(p, "No se pudo hacer", "No se pudo completar «" + p.Titulo + "»: " + ex.Message);
                     Avisos.Add(p.Titulo + ": " + ex.Message);
-                    Poner(p, Estado.Aviso, ex.Message);
+                    Poner(p, Estado.Aviso, "No se pudo hacer");
                 }
                 Progreso(100, null);
             }
@@ -209,12 +209,14 @@ namespace LanroTor
             Lanzar(archivo, argumentos);
         }
 
-        static void Lanzar(string exe, string argumentos)
+        // Lo que escribe el programa que falla queda en el registro.
+        void Lanzar(string exe, string argumentos)
         {
             string salida;
             int r = Proceso.Ejecutar(exe, argumentos, 30 * 60000, out salida);
-            if (r == -2) throw new Exception("no se pudo arrancar " + Path.GetFileName(exe) + ": " + salida);
-            if (r != 0) throw new Exception(Path.GetFileName(exe) + (r == -1 ? " tardó demasiado" : " terminó con el código " + r));
+            if (r == 0) return;
+            Escribir(Path.GetFileName(exe) + ": " + salida.Trim());
+            throw new Exception(Path.GetFileName(exe) + (r == -2 ? " no se pudo arrancar" : r == -1 ? " tardó demasiado" : " terminó con el código " + r));
         }
 
         // Quita el programa, los accesos y la clave; la carpeta de datos se queda.
