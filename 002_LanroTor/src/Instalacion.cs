@@ -153,14 +153,16 @@ namespace LanroTor
                 Directory.CreateDirectory(Path.Combine(op.Datos, c));
         }
 
+        string Exe { get { return Path.Combine(op.Carpeta, "DORLABEX Studio.exe"); } }
+
         void AccesosDirectos()
         {
-            string exe = Path.Combine(op.Carpeta, "DORLABEX Studio.exe");
             foreach (string carpeta in new[] { op.Escritorio ? Entorno.Escritorio : null, op.Inicio ? Entorno.MenuInicio : null })
             {
                 if (carpeta == null) continue;
-                Apuntar(Acceso(carpeta));
-                Accesos.Crear(Acceso(carpeta), exe, null, op.Carpeta, null, "Abre DORLABEX Studio");
+                string lnk = Acceso(carpeta);
+                Apuntar(lnk);
+                Accesos.Crear(lnk, Exe, null, op.Carpeta, null, "Abre DORLABEX Studio");
             }
         }
 
@@ -222,7 +224,6 @@ namespace LanroTor
         // Quita el programa, los accesos y la clave; la carpeta de datos se queda.
         void Desinstalador()
         {
-            string exe = Path.Combine(op.Carpeta, "DORLABEX Studio.exe");
             using (RegistryKey k = Registry.CurrentUser.CreateSubKey(Datos.ClaveDesinstalar))
             {
                 k.SetValue("DisplayName", Datos.Nombre);
@@ -230,7 +231,7 @@ namespace LanroTor
                 k.SetValue("Publisher", Datos.Editor);
                 k.SetValue("URLInfoAbout", Datos.Web);
                 k.SetValue("InstallLocation", op.Carpeta);
-                k.SetValue("DisplayIcon", exe);
+                k.SetValue("DisplayIcon", Exe);
                 k.SetValue("EstimatedSize", (int)(Archivos.Tamano(op.Carpeta) / 1024), RegistryValueKind.DWord);
                 k.SetValue("NoModify", 1, RegistryValueKind.DWord);
                 k.SetValue("NoRepair", 1, RegistryValueKind.DWord);
