@@ -333,7 +333,7 @@ namespace LanroTor
                         else
                         {
                             e.Graphics.DrawLine(pl, box.X + 13, box.Y + 7, box.X + 13, box.Y + 14);
-                            e.Graphics.FillEllipse(new SolidBrush(c), box.X + 11.5f, box.Y + 17.5f, 3, 3);
+                            using (var b = new SolidBrush(c)) e.Graphics.FillEllipse(b, box.X + 11.5f, box.Y + 17.5f, 3, 3);
                         }
                     }
                 };
@@ -872,9 +872,11 @@ namespace LanroTor
             rel.Start();
             var r = d.ShowDialog(this);
             rel.Stop();
-            // The process is stopped whichever way the dialog closed, so no login is left waiting
-            // in the background.
+            rel.Dispose(); d.Dispose();
+            // The process is stopped and released whichever way the dialog closed, so no login is
+            // left waiting in the background.
             try { if (!p.HasExited) p.Kill(); } catch { }
+            p.Dispose();
             // On success the button hides and the session line turns green. A plain Cancel gives
             // DialogResult.Cancel, which matches neither branch and leaves the page unchanged.
             if (r == DialogResult.OK) { btnSesion.Visible = false; lblSesion.Text = "Tu cuenta de Claude está conectada."; lblSesion.ForeColor = Tema.Verde; }
@@ -933,7 +935,10 @@ namespace LanroTor
             op.SinRequisitos = Environment.GetEnvironmentVariable("LANROTOR_SIN_REQUISITOS") == "1";
             inst = new Instalacion(op);
             Registro.Alescribir = Console.Error.WriteLine;
-            bool ok = inst.Ejecutar();
+            // As in the wizard, an exception from Ejecutar becomes inst.Error and a failed run.
+            bool ok = false;
+            try { ok = inst.Ejecutar(); }
+            catch (Exception ex) { inst.Error = ex.Message; }
             Console.Error.WriteLine(ok ? "OK" : "ERROR " + inst.Error);
             Environment.ExitCode = ok ? 0 : 1;
             Close();
