@@ -470,8 +470,8 @@ internal class Ventana : Form {
         var trae = new Thread(delegate () {
             while (mostrar.WaitOne()) {
                 // Marshals onto the UI thread; once the form's handle is gone BeginInvoke throws
-                // and the loop ends.
-                try { BeginInvoke((Action)Traer); } catch { break; }
+                // and the loop ends, handing the signal on to browser mode's thread.
+                try { BeginInvoke((Action)Traer); } catch { mostrar.Set(); break; }
             }
         });
         trae.IsBackground = true;
