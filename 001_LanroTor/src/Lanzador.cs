@@ -87,7 +87,7 @@ internal static class Lanzador {
         bool primero;
         // The mutex is owned from creation and primero is false when another launcher already
         // holds the name. GC.KeepAlive at the end of Main keeps it alive for the whole run.
-        Mutex un = new Mutex(true, "LanroTor.Lanzador", out primero);
+        Mutex unico = new Mutex(true, "LanroTor.Lanzador", out primero);
         // Auto-reset, so each Set from a second launch releases a single waiting thread.
         EventWaitHandle mostrar = new EventWaitHandle(false, EventResetMode.AutoReset, "LanroTor.Mostrar");
         if (!primero) { mostrar.Set(); return 0; }   // ya estaba abierto: lo trae al frente
@@ -163,7 +163,7 @@ internal static class Lanzador {
 
         // Runs after either mode ends.
         Salir();
-        GC.KeepAlive(un);
+        GC.KeepAlive(unico);
         return 0;
     }
 

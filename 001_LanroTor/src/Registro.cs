@@ -1,6 +1,6 @@
 /*
  * Appends timestamped lines to the log under a lock, creating its folder first, then passes the
- * line to Alescribir if set; failures are swallowed.
+ * line to AlEscribir if set; failures are swallowed.
  */
 using System;
 using System.IO;
@@ -9,7 +9,7 @@ using System.Text;
 namespace LanroTor {
 internal static class Registro {
     static readonly object cierre = new object();
-    public static Action<string> Alescribir;   // lo conecta la interfaz
+    public static Action<string> AlEscribir;   // lo conecta la interfaz
 
     public static void Escribir(string texto) {
         string linea = DateTime.Now.ToString("HH:mm:ss") + "  " + texto;
@@ -20,7 +20,7 @@ internal static class Registro {
             }
         } catch {}
         // Copied to a local so a concurrent unset can't clear it between the check and the call.
-        var a = Alescribir;
+        var a = AlEscribir;
         if (a != null) { try { a(linea); } catch {} }
     }
 }

@@ -25,15 +25,15 @@ namespace LanroTor
         public string Ruta;
         public string Tam;
         /// <summary>
-        /// LibrerIasOk starts true, so only a failed library import can mark an otherwise present
+        /// LibreriasOk starts true, so only a failed library import can mark an otherwise present
         /// item as incomplete, and only the Python check tests imports.
         /// </summary>
-        public bool Presente, LibrerIasOk = true;
+        public bool Presente, LibreriasOk = true;
         /// <summary>
         /// True when the item is absent, or present but lacking libraries, for example Python 3.12
         /// found but failing its import check.
         /// </summary>
-        public bool Falta { get { return !Presente || !LibrerIasOk; } }
+        public bool Falta { get { return !Presente || !LibreriasOk; } }
         /// <summary>
         /// Defaults to true, so every item starts selected.
         /// </summary>
@@ -160,9 +160,9 @@ namespace LanroTor
                     string falta;
                     // The one-line import exits nonzero if any of the five modules is missing.
                     // That leaves the item present but with Falta true.
-                    q.LibrerIasOk = Proceso.Ejecutar(py, "-c \"import docx, pptx, openpyxl, PIL, imageio_ffmpeg\"", 30000, out falta) == 0;
+                    q.LibreriasOk = Proceso.Ejecutar(py, "-c \"import docx, pptx, openpyxl, PIL, imageio_ffmpeg\"", 30000, out falta) == 0;
                     q.Detalle = "Ya instalado · " + q.Version +
-                        (q.LibrerIasOk ? "" : " · faltan las librerías de Word, Excel, PowerPoint y vídeo");
+                        (q.LibreriasOk ? "" : " · faltan las librerías de Word, Excel, PowerPoint y vídeo");
                     return q;
                 }
             }

@@ -934,7 +934,7 @@ namespace LanroTor
             // leaves SinRequisitos false.
             op.SinRequisitos = Environment.GetEnvironmentVariable("LANROTOR_SIN_REQUISITOS") == "1";
             inst = new Instalacion(op);
-            Registro.Alescribir = Console.Error.WriteLine;
+            Registro.AlEscribir = Console.Error.WriteLine;
             // As in the wizard, an exception from Ejecutar becomes inst.Error and a failed run.
             bool ok = false;
             try { ok = inst.Ejecutar(); }

@@ -118,7 +118,7 @@ namespace LanroTor
                 case 6:
                     if (op.SinRequisitos) return "Requisitos desactivados";
                     if (op.Python == null || !op.Python.Presente) return "Falta Python";
-                    return op.Python.LibrerIasOk ? "Ya estaban instaladas" : null;
+                    return op.Python.LibreriasOk ? "Ya estaban instaladas" : null;
                 case 7: return Entorno.Prueba ? "Modo de prueba" : null;
             }
             return null;
