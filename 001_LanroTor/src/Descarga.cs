@@ -19,7 +19,7 @@ namespace LanroTor
             try { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12; } catch { }
             Directory.CreateDirectory(Path.GetDirectoryName(destino));
             HttpWebRequest pet = (HttpWebRequest)WebRequest.Create(url);
-            pet.UserAgent = "LanroTor-Instalador/0.3.1";
+            pet.UserAgent = "LanroTor-Instalador/" + Datos.Version;
             pet.AllowAutoRedirect = true;
             pet.Timeout = 30000;
             pet.ReadWriteTimeout = 60000;
@@ -51,7 +51,7 @@ namespace LanroTor
         {
             try { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12; } catch { }
             HttpWebRequest pet = (HttpWebRequest)WebRequest.Create(url);
-            pet.UserAgent = "LanroTor-Instalador/0.3.1";
+            pet.UserAgent = "LanroTor-Instalador/" + Datos.Version;
             pet.Timeout = 30000;
             using (WebResponse resp = pet.GetResponse())
             using (StreamReader r = new StreamReader(resp.GetResponseStream(), System.Text.Encoding.UTF8))

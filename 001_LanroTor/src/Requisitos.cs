@@ -125,7 +125,7 @@ namespace LanroTor
         public static Requisito Python()
         {
             Requisito q = new Requisito();
-            q.Id = "python"; q.Nombre = "Python 3.10 o superior"; q.Tam = "26 MB";
+            q.Id = "python"; q.Nombre = "Python 3.10 o superior"; q.Tam = Datos.PythonTam;
             if (Entorno.Simulado == "nuevo") { q.Detalle = "No está instalado"; return q; }
             if (Entorno.Simulado == "completo")
             {
@@ -172,7 +172,7 @@ namespace LanroTor
         public static Requisito Git()
         {
             Requisito q = new Requisito();
-            q.Id = "git"; q.Nombre = "Git"; q.Tam = "65 MB";
+            q.Id = "git"; q.Nombre = "Git"; q.Tam = Datos.GitTam;
             if (Entorno.Simulado == "nuevo") { q.Detalle = "No está instalado"; return q; }
             if (Entorno.Simulado == "completo")
             {
@@ -244,7 +244,7 @@ namespace LanroTor
         public static Requisito Claude()
         {
             Requisito q = new Requisito();
-            q.Id = "claude"; q.Nombre = "Claude Code"; q.Tam = "230 MB";
+            q.Id = "claude"; q.Nombre = "Claude Code"; q.Tam = Datos.ClaudeTam;
             if (Entorno.Simulado == "nuevo") { q.Detalle = "No está instalado"; return q; }
             if (Entorno.Simulado == "completo")
             {

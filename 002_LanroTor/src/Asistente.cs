@@ -272,8 +272,7 @@ namespace LanroTor
                 y += 36;
             }
             // Placed 40 pixels above the bottom of the 516-pixel page, at y = 476.
-            var v = Etiqueta("Versión 0.3.1  ·  Brightfield", 9, FontStyle.Regular, Tema.Tenue, 38, p.Height - 40, 400, 20);
-            p.Controls.Add(v);
+            p.Controls.Add(Etiqueta("Versión " + Datos.Version + "  ·  Brightfield", 9, FontStyle.Regular, Tema.Tenue, 38, p.Height - 40, 400, 20));
             return p;
         }
 
