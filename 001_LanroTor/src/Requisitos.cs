@@ -236,8 +236,7 @@ namespace LanroTor
         /// </summary>
         public static string RutaClaude()
         {
-            string perfil = Entorno.Perfil;
-            return Buscar("claude", Path.Combine(perfil, ".local", "bin"),
+            return Buscar("claude", Path.Combine(Entorno.Perfil, ".local", "bin"),
                                     Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "npm"));
         }
 

@@ -124,7 +124,6 @@ namespace LanroTor
             atras = Boton("Atrás", false);
             siguiente = Boton("Siguiente", true);
             cancelar = Boton("Cancelar", false);
-            cancelar.Left = 474; atras.Left = cancelar.Left + 130; siguiente.Left = atras.Left + 120;
             atras.Left = 594; siguiente.Left = 714; cancelar.Left = 286;
             // All three buttons share one row at y = 536, below the 516-pixel-high pages.
             foreach (BotonDL b in new[] { atras, siguiente, cancelar }) { b.Top = 536; Controls.Add(b); }
@@ -309,9 +308,8 @@ namespace LanroTor
             foreach (Requisito r in new[] { py, git, claude })
             {
                 var fila = new Panel { Left = 36, Top = y, Width = p.Width - 72, Height = 74, BackColor = Tema.Tarjeta, Tag = "req" };
-                // rr and presente are per-row copies captured by the handlers below, so each row's
-                // paint and checkbox refer to its own requirement.
-                var rr = r; bool presente = !r.Falta;
+                // Each row's paint handler and checkbox capture that row's own requirement.
+                bool presente = !r.Falta;
                 // Each row paints its own rounded border and status mark: a green check when the
                 // tool is present, an amber exclamation mark when it is missing.
                 fila.Paint += (s, e) =>
@@ -349,7 +347,7 @@ namespace LanroTor
                 {
                     var cas = new CasillaDL { Text = "Instalar", Checked = true, Left = fila.Width - 112, Top = 23, Width = 100,
                                               BackColor = Tema.Tarjeta };
-                    cas.CheckedChanged += (s, e) => rr.Instalar = cas.Checked;
+                    cas.CheckedChanged += (s, e) => r.Instalar = cas.Checked;
                     fila.Controls.Add(cas);
                     casReq.Add(cas);
                 }
