@@ -49,7 +49,7 @@ internal static class Entorno {
     public static string StudioHome { get { return Path.Combine(Perfil, ".dl-studio"); } }
     public static string Descargas  { get { return Path.Combine(Path.GetTempPath(), "lanrotor-instalador"); } }
 
-    // Simulación para probar la interfaz: "todo-ok" o "falta-git".
+    // Simulación para probar la interfaz: "nuevo" o "completo".
     public static string Simulado { get { return Environment.GetEnvironmentVariable("LANROTOR_SIMULAR") ?? ""; } }
 
     /// <summary>
